@@ -13,7 +13,8 @@ namespace TalvoNo.Resources
         INTERNAL_WD_NVME,
         USB_VIDEO_CLASS,
         AMD_RAID,
-        STORAGE_SPACE
+        STORAGE_SPACE,
+        NONE
     };
 
     enum Actions

@@ -11,10 +11,10 @@ using System.Threading;
 using Newtonsoft.Json;
 using System.Diagnostics;
 using System.Timers;
-using MessageSchema;
-using YadlSata;
-using YadlNvme;
-using YadlScsi;
+using static TalvoNo.MessageSchema;
+using static TalvoNo.YadlSata;
+using static TalvoNo.YadlNvme;
+using static TalvoNo.YadlScsi;
 using System.Linq;
 using Resource = TalvoNo.Resources.Resource;
 
@@ -87,7 +87,7 @@ namespace TalvoNo
             SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
             ps.AddAccessRule(new PipeAccessRule(sid, PipeAccessRights.ReadWrite, AccessControlType.Allow));
 
-            fenlenoPipeServerStream = new NamedPipeServerStream(fromFenlenoGuiPipe, PipeDirection.In, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous, 0, 0, ps);
+            fenlenoPipeServerStream = new NamedPipeServerStream(fromFenlenoGuiPipe, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, Environment.OSVersion.Platform == PlatformID.Win32NT ? ps : null);
 
             await fenlenoPipeServerStream.WaitForConnectionAsync();
 
@@ -115,7 +115,7 @@ namespace TalvoNo
             SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
             ps.AddAccessRule(new PipeAccessRule(sid, PipeAccessRights.ReadWrite, AccessControlType.Allow));
             
-            fenlenoPipeServerStream = new NamedPipeServerStream(fromFenlenoGuiPipe, PipeDirection.In, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous, 0, 0, ps);
+            fenlenoPipeServerStream = new NamedPipeServerStream(fromFenlenoGuiPipe, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, Environment.OSVersion.Platform == PlatformID.Win32NT ? ps : null);
 
             fenlenoPipeServerStream.WaitForConnection();
 

@@ -264,6 +264,8 @@ namespace TalvoNo.Resources
                     sda.value = smartData.data[i].value;
                     sda.threshold = smartData.data[i].threshold;
                     sda.health = smartData.data[i].health;
+                    sda.thresholdNormalized = smartData.data[i].thresholdNormalized;
+                    sda.worstNormalized = smartData.data[i].worstNormalized;
 
                     Console.WriteLine(String.Format("id: {0}", smartData.data[i].id));
                     Console.WriteLine("name: " + smartData.data[i].name);
