@@ -178,6 +178,16 @@ static int row(Drive *d, const char *key, int index, char **fields, int n)
     Drive d;              \
     load(&d, identifier)
 #define END free(d.text)
+/* The fields that the three InterfaceDetails structs share. */
+#define INTERFACE_DETAILS(s)      \
+    STR(s, serial);               \
+    STR(s, model);                \
+    STR(s, firmware);             \
+    STR(s, device_interface);     \
+    NUM(s, max_lba);              \
+    NUM(s, total);                \
+    STR(s, media_type);           \
+    NUM(s, ieee_oui)
 
 /* ---- structs, as declared in C# ---- */
 
@@ -351,6 +361,24 @@ static int smart_table(Drive *d, SmartDataAttributes *table, int size)
     return count;
 }
 
+/* An identify table of the section's rows under key, "" rows to its size. */
+#define IDENTIFY_EXPORT(name, type, key, size)                    \
+    void name(type *s, const uint16_t *identifier)                \
+    {                                                             \
+        BEGIN(identifier);                                        \
+        identify_table(&d, key, s->data, size);                   \
+        END;                                                      \
+    }
+
+/* A name|value SMART table; count is the number of rows given. */
+#define SMART_EXPORT(name, type, size)                            \
+    void name(const uint16_t *identifier, type *s)                \
+    {                                                             \
+        BEGIN(identifier);                                        \
+        s->count = smart_table(&d, s->data, size);                \
+        END;                                                      \
+    }
+
 /* ---- Yadl ---- */
 
 BSTR GetDeviceList(void)
@@ -451,38 +479,16 @@ void GetControllerInfo(const uint16_t *identifier, ControllerInformation *s)
 
 /* ---- YadlNvme ---- */
 
-void GetIdentifyController(IdentifyController *s, const uint16_t *identifier)
-{
-    BEGIN(identifier);
-    identify_table(&d, "identify", s->data, 54);
-    END;
-}
+IDENTIFY_EXPORT(GetIdentifyController, IdentifyController, "identify", 54)
 
-void GetIdentifyNamespace(IdentifyNamespace *s, const uint16_t *identifier)
-{
-    BEGIN(identifier);
-    identify_table(&d, "namespace", s->data, 34);
-    END;
-}
+IDENTIFY_EXPORT(GetIdentifyNamespace, IdentifyNamespace, "namespace", 34)
 
-void GetNvmeSmartData(const uint16_t *identifier, NvmeSmartData *s)
-{
-    BEGIN(identifier);
-    s->count = smart_table(&d, s->data, 29);
-    END;
-}
+SMART_EXPORT(GetNvmeSmartData, NvmeSmartData, 29)
 
 void GetNvmeInterfaceDetails(const uint16_t *identifier, NvmeInterfaceDetails *s)
 {
     BEGIN(identifier);
-    STR(s, serial);
-    STR(s, model);
-    STR(s, firmware);
-    STR(s, device_interface);
-    NUM(s, max_lba);
-    NUM(s, total);
-    STR(s, media_type);
-    NUM(s, ieee_oui);
+    INTERFACE_DETAILS(s);
     STR(s, eui);
     NUM(s, pci_vendor_id);
     END;
@@ -518,12 +524,7 @@ void GetAtaSecuritySupported(const uint16_t *identifier, SelletorNvmeAtaSecurity
 
 /* ---- YadlSata ---- */
 
-void GetIdentifyDevice(IdentifyDevice *s, const uint16_t *identifier)
-{
-    BEGIN(identifier);
-    identify_table(&d, "identify", s->data, 195);
-    END;
-}
+IDENTIFY_EXPORT(GetIdentifyDevice, IdentifyDevice, "identify", 195)
 
 void GetAtaSmartData(const uint16_t *identifier, AtaSmartData *s)
 {
@@ -549,14 +550,7 @@ void GetAtaSmartData(const uint16_t *identifier, AtaSmartData *s)
 void GetAtaInterfaceDetails(const uint16_t *identifier, AtaInterfaceDetails *s)
 {
     BEGIN(identifier);
-    STR(s, serial);
-    STR(s, model);
-    STR(s, firmware);
-    STR(s, device_interface);
-    NUM(s, max_lba);
-    NUM(s, total);
-    STR(s, media_type);
-    NUM(s, ieee_oui);
+    INTERFACE_DETAILS(s);
     STR(s, wwn);
     NUM(s, rpm);
     END;
@@ -585,31 +579,14 @@ void GetIdentifyDeviceDataLogSecurityPage(const uint16_t *identifier, IdentifyDe
 
 /* ---- YadlScsi ---- */
 
-void GetInquiryDevice(InquiryDevice *s, const uint16_t *identifier)
-{
-    BEGIN(identifier);
-    identify_table(&d, "identify", s->data, 13);
-    END;
-}
+IDENTIFY_EXPORT(GetInquiryDevice, InquiryDevice, "identify", 13)
 
 void GetScsiInterfaceDetails(const uint16_t *identifier, ScsiInterfaceDetails *s)
 {
     BEGIN(identifier);
-    STR(s, serial);
-    STR(s, model);
-    STR(s, firmware);
-    STR(s, device_interface);
-    NUM(s, max_lba);
-    NUM(s, total);
-    STR(s, media_type);
-    NUM(s, ieee_oui);
+    INTERFACE_DETAILS(s);
     STR(s, wwn);
     END;
 }
 
-void GetScsiSmartData(const uint16_t *identifier, ScsiSmartData *s)
-{
-    BEGIN(identifier);
-    s->count = smart_table(&d, s->data, 19);
-    END;
-}
+SMART_EXPORT(GetScsiSmartData, ScsiSmartData, 19)
