@@ -361,21 +361,24 @@ static int smart_table(Drive *d, SmartDataAttributes *table, int size)
     return count;
 }
 
+/* The size of a fixed table, its SizeConst in C#. */
+#define ROWS(table) (int)(sizeof(table) / sizeof((table)[0]))
+
 /* An identify table of the section's rows under key, "" rows to its size. */
-#define IDENTIFY_EXPORT(name, type, key, size)                    \
+#define IDENTIFY_EXPORT(name, type, key)                          \
     void name(type *s, const uint16_t *identifier)                \
     {                                                             \
         BEGIN(identifier);                                        \
-        identify_table(&d, key, s->data, size);                   \
+        identify_table(&d, key, s->data, ROWS(s->data));          \
         END;                                                      \
     }
 
 /* A name|value SMART table; count is the number of rows given. */
-#define SMART_EXPORT(name, type, size)                            \
+#define SMART_EXPORT(name, type)                                  \
     void name(const uint16_t *identifier, type *s)                \
     {                                                             \
         BEGIN(identifier);                                        \
-        s->count = smart_table(&d, s->data, size);                \
+        s->count = smart_table(&d, s->data, ROWS(s->data));       \
         END;                                                      \
     }
 
@@ -479,11 +482,11 @@ void GetControllerInfo(const uint16_t *identifier, ControllerInformation *s)
 
 /* ---- YadlNvme ---- */
 
-IDENTIFY_EXPORT(GetIdentifyController, IdentifyController, "identify", 54)
+IDENTIFY_EXPORT(GetIdentifyController, IdentifyController, "identify")
 
-IDENTIFY_EXPORT(GetIdentifyNamespace, IdentifyNamespace, "namespace", 34)
+IDENTIFY_EXPORT(GetIdentifyNamespace, IdentifyNamespace, "namespace")
 
-SMART_EXPORT(GetNvmeSmartData, NvmeSmartData, 29)
+SMART_EXPORT(GetNvmeSmartData, NvmeSmartData)
 
 void GetNvmeInterfaceDetails(const uint16_t *identifier, NvmeInterfaceDetails *s)
 {
@@ -524,7 +527,7 @@ void GetAtaSecuritySupported(const uint16_t *identifier, SelletorNvmeAtaSecurity
 
 /* ---- YadlSata ---- */
 
-IDENTIFY_EXPORT(GetIdentifyDevice, IdentifyDevice, "identify", 195)
+IDENTIFY_EXPORT(GetIdentifyDevice, IdentifyDevice, "identify")
 
 void GetAtaSmartData(const uint16_t *identifier, AtaSmartData *s)
 {
@@ -533,7 +536,7 @@ void GetAtaSmartData(const uint16_t *identifier, AtaSmartData *s)
     FLAG(s, smartReturnThresholdExceeded);
     char *f[7];
     s->count = 0;
-    for (int i = 0; i < 16; i++)
+    for (int i = 0; i < ROWS(s->data); i++)
     {
         s->count += row(&d, "smart", i, f, 7);
         s->data[i].id = atoi(f[0]);
@@ -579,7 +582,7 @@ void GetIdentifyDeviceDataLogSecurityPage(const uint16_t *identifier, IdentifyDe
 
 /* ---- YadlScsi ---- */
 
-IDENTIFY_EXPORT(GetInquiryDevice, InquiryDevice, "identify", 13)
+IDENTIFY_EXPORT(GetInquiryDevice, InquiryDevice, "identify")
 
 void GetScsiInterfaceDetails(const uint16_t *identifier, ScsiInterfaceDetails *s)
 {
@@ -589,4 +592,4 @@ void GetScsiInterfaceDetails(const uint16_t *identifier, ScsiInterfaceDetails *s
     END;
 }
 
-SMART_EXPORT(GetScsiSmartData, ScsiSmartData, 19)
+SMART_EXPORT(GetScsiSmartData, ScsiSmartData)
