@@ -197,7 +197,7 @@ namespace TalvoNo
         {
             var data = GetDeviceData(identifier);
             var ret = new BoolValueSetting();
-            if ((dynamic)data["disknum"] != -1)
+            if (data.ContainsKey("disknum") && (dynamic)data["disknum"] != -1)
             {
                 Yadl.GetWriteCaching(identifier, ref ret);
                 if (ret.commandSuccess)
@@ -210,7 +210,7 @@ namespace TalvoNo
         {
             var data = GetDeviceData(identifier);
             var ret = new BoolValueSetting();
-            if ((dynamic)data["disknum"] != -1)
+            if (data.ContainsKey("disknum") && (dynamic)data["disknum"] != -1)
             {
                 Yadl.GetWriteCacheBufferFlushingDisabled(identifier, ref ret);
                 if (ret.commandSuccess)

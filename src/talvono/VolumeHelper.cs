@@ -27,7 +27,7 @@ namespace TalvoNo
                     string physicalDriveNameTemp = wmi_HD["DeviceID"].ToString();
                     if (physicalDriveName.Equals(physicalDriveNameTemp))
                     {
-                        diskSize = Double.Parse(wmi_HD["Size"].ToString());
+                        diskSize = Convert.ToDouble(wmi_HD["Size"]);
                         Console.WriteLine(String.Format("Total Disk Size is: {0}", diskSize));
                     }
                 }
@@ -45,12 +45,12 @@ namespace TalvoNo
                         DriveInfo vinfo = new DriveInfo(driveLetter);
                         VolumeInfo driveInfoEntry = new VolumeInfo();
                         Console.WriteLine("Name: " + vinfo.Name.Replace(":\\", ""));
-                        Console.WriteLine("Volume Label: " + vinfo.VolumeLabel);
                         Console.WriteLine(String.Format("Drive Type: {0}", vinfo.DriveType));
-                        Console.WriteLine("Drive Format: " + vinfo.DriveFormat);
                         Console.WriteLine(String.Format("Root Directory: {0}", vinfo.RootDirectory));
                         if (vinfo.IsReady)
                         {
+                            Console.WriteLine("Volume Label: " + vinfo.VolumeLabel);
+                            Console.WriteLine("Drive Format: " + vinfo.DriveFormat);
                             double totalSize = vinfo.TotalSize / 1000000000.0;
                             double availableSpace = vinfo.AvailableFreeSpace / 1000000000.0;
                             double totalFreeSpace = vinfo.TotalFreeSpace / 1000000000.0;

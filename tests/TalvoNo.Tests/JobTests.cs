@@ -52,6 +52,8 @@ media_type=hdd
 boot_drive=1
 write_caching=1
 service=USBSTOR
+device_path=\\?\usb0
+volume=/
 identify=Byte 8-15|Vendor Identification|FENLENO
 smart=Temperature|33 C
 [asmedia0]
@@ -74,19 +76,24 @@ is_usb_hub=1
         {
             using (var replies = new NamedPipeServerStream("toFenlenoNativeLibrary", PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
             {
-                using (var requests = new NamedPipeClientStream(".", "toTalvoNo", PipeDirection.Out))
-                {
-                    requests.Connect(10000);
-                    using (var writer = new StreamWriter(requests))
-                    {
-                        writer.WriteLine(request);
-                    }
-                }
+                Send(request);
                 Task connected = replies.WaitForConnectionAsync();
                 Assert.True(connected.Wait(30000), "no reply to " + request);
                 using (var reader = new StreamReader(replies))
                 {
                     return JObject.Parse(reader.ReadLine());
+                }
+            }
+        }
+
+        private static void Send(string line)
+        {
+            using (var requests = new NamedPipeClientStream(".", "toTalvoNo", PipeDirection.Out))
+            {
+                requests.Connect(10000);
+                using (var writer = new StreamWriter(requests))
+                {
+                    writer.WriteLine(line);
                 }
             }
         }
@@ -106,6 +113,9 @@ is_usb_hub=1
         [Fact]
         public void ServerAnswersEachRequestOnTheReplyPipe()
         {
+            // No reply comes to a line that is not a request; TalvoNo reads it on its next one-second tick.
+            Send("not json");
+            System.Threading.Thread.Sleep(2000);
             Assert.Equal("1", (string)Request(@"{""operationId"":""1"",""actionId"":""Scan""}")["operationId"]);
             Assert.Equal("2", (string)Request(@"{""operationId"":""2"",""actionId"":""Scan""}")["operationId"]);
         }
@@ -137,7 +147,7 @@ is_usb_hub=1
         [InlineData("nvme0", "controller", "IdentifyNvmeControllerResult", 54, "Serial Number", "N0")]
         [InlineData("nvme0", "namespace", "IdentifyNvmeNamespaceResult", 34, "Namespace Size", "42")]
         [InlineData("sata0", "sata", "IdentifySataResult", 195, "Serial number", "S0")]
-        [InlineData("usb0", "scsi", "InquiryScsiResults", 13, "Vendor Identification", "FENLENO")]
+        [InlineData("usb0", "scsi", "InquiryScsiResult", 13, "Vendor Identification", "FENLENO")]
         public void IdentifyReturnsTheRowsOfTheMode(string resourceId, string mode, string payloadId, int rows, string description, string value)
         {
             JToken payload = Ask(resourceId, "Identify", $@"{{""mode"":""{mode}""}}");
@@ -194,6 +204,9 @@ is_usb_hub=1
             Assert.Equal((root.TotalSize - root.AvailableFreeSpace) / 1e9, (double)volumes[0]["used"], 1);
             Assert.Equal("Unallocated", (string)volumes[1]["name"]);
             Assert.Equal((900000000000000 - root.TotalSize) / 1e9, (double)volumes[1]["capacity"], 6);
+
+            // usb0 reports no disk size.
+            Assert.Equal("/", (string)Ask("usb0", "Volumes")["args"]["volumes"][0]["driveLetter"]);
         }
 
         [Fact]

@@ -35,6 +35,8 @@ namespace TalvoNo.Tests
 
             Assert.Equal("UNKNOWN", data["interface"].ToString());
             Assert.False(data.ContainsKey("driver"));
+            Assert.False(DeviceApi.GetWriteCaching("d"));
+            Assert.False(DeviceApi.GetWriteCacheBufferFlushingDisabled("d"));
         }
 
         [Theory]
@@ -156,6 +158,16 @@ namespace TalvoNo.Tests
             Assert.Equal(new[] { Actions.SANITIZE_CRYPTO_ERASE, Actions.SANITIZE_BLOCK_ERASE, Actions.SANITIZE_OVERWRITE_ERASE }, Erase(Sata(sanitize)));
             Assert.Equal(new[] { Actions.SECURE_ERASE }, Erase(Sata(sanitize + locked)));
             Assert.Empty(Erase(Sata(sanitize + locked + "frozen=1")));
+        }
+
+        [Fact]
+        public void SataWriteZerosOnlyOnAnUnlockedDriveThatIsNoSsd()
+        {
+            var writeZeros = new[] { Actions.QUICK_WRITE_ZEROS, Actions.FULL_WRITE_ZEROS };
+
+            Assert.Equal(writeZeros, Sata("media_type=hdd").Intersect(writeZeros).ToArray());
+            Assert.Empty(Sata("media_type=ssd").Intersect(writeZeros));
+            Assert.Empty(Sata("media_type=hdd\nlocked=1").Intersect(writeZeros));
         }
 
         [Fact]

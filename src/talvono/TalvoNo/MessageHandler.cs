@@ -41,6 +41,7 @@ namespace TalvoNo
         /// </summary>
         public static void StartServer()
         {
+            _eventLog1 = new EventLog("Application", ".", "TalvoNo");
             StartFenlenoServerAsync();
 
             // Start listening to the fenleno connection every second.
@@ -221,26 +222,34 @@ namespace TalvoNo
             Console.WriteLine("MESSAGE BEFORE DECODE \n **** \n " + message + " \n ****");
             _eventLog1.WriteEntry("MESSAGE BEFORE DECODE \n **** \n " + message + " \n ****");
 
-            //Deserialize the object and determine what to do with it.
-            RequestPayload request = JsonConvert.DeserializeObject<RequestPayload>(message);
-
-            //Scan device
-            if (request.actionId == "Scan")
+            try
             {
-                ScanPayload result = Scan(request);
+                //Deserialize the object and determine what to do with it.
+                RequestPayload request = JsonConvert.DeserializeObject<RequestPayload>(message);
 
-                String returnMessage = JsonConvert.SerializeObject(result);
+                //Scan device
+                if (request.actionId == "Scan")
+                {
+                    ScanPayload result = Scan(request);
 
-                Console.WriteLine("Message being passed back " + returnMessage);
-                ConnectToPipeAndSendArgs(returnMessage);
-            } else
+                    String returnMessage = JsonConvert.SerializeObject(result);
+
+                    Console.WriteLine("Message being passed back " + returnMessage);
+                    ConnectToPipeAndSendArgs(returnMessage);
+                } else
+                {
+                    ReturnPayload result = HandleIndividual(request);
+
+                    String returnMessage = JsonConvert.SerializeObject(result);
+
+                    Console.WriteLine("Message being passed back " + returnMessage);
+                    ConnectToPipeAndSendArgs(returnMessage);
+                }
+            }
+            catch (Exception e)
             {
-                ReturnPayload result = HandleIndividual(request);
-
-                String returnMessage = JsonConvert.SerializeObject(result);
-
-                Console.WriteLine("Message being passed back " + returnMessage);
-                ConnectToPipeAndSendArgs(returnMessage);
+                Console.WriteLine(String.Format("Thread {0} | Exception in RequestHandler: {1}", threadID, e));
+                _eventLog1.WriteEntry(String.Format("Thread {0} | Exception in RequestHandler: {1}", threadID, e));
             }
         }
 
@@ -495,7 +504,7 @@ namespace TalvoNo
                     }
                     else if (args["mode"] == "scsi")
                     {
-                        resourcePayload.payloadId = "InquiryScsiResults";
+                        resourcePayload.payloadId = "InquiryScsiResult";
                         identifyFields = GetIdentify(resource);
                     }
 

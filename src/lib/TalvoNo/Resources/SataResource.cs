@@ -11,8 +11,8 @@ namespace TalvoNo.Resources
         private int lifeRemainingId;
         private bool smartReturnThresholdExceeded;
         protected bool identifyDeviceSupported = true;
-        protected bool quickWriteZerosSupported = true;
-        protected bool fullWriteZerosSupported = true;
+        protected bool quickWriteZerosSupported = false;
+        protected bool fullWriteZerosSupported = false;
 
         public UInt32 RPM { get { return rpm; } }
         public String WWN { get { return wwn; } }
