@@ -2,8 +2,9 @@
 // assembly of this name from the program's folder before its own. It holds only the members that
 // VolumeHelper calls and answers its three queries from the simulated machine of the drive file
 // named by FENLENO_DRIVES (stubs/drives.txt): a disk drive for each drive with a disk_number, of
-// disk_size bytes (no Size without it, as for a removable drive with no media); a partition for each of its volume= lines; that partition's logical disk, whose
-// DeviceID is the volume's mount point on this machine.
+// disk_size bytes (no Size without it, as for a removable drive with no media); a partition for
+// each of its volume= lines; that partition's logical disk, whose DeviceID is the volume's mount
+// point on this machine.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
