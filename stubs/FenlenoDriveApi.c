@@ -323,7 +323,7 @@ typedef struct
 {
     int32_t id;
     BSTR name, value, threshold, health;
-    uint32_t thresholdNormalized, worstNormalized;
+    uint32_t valueNormalized, worstNormalized;
 } AtaSmartDataAttributes;
 
 typedef struct
@@ -544,7 +544,7 @@ void GetAtaSmartData(const uint16_t *identifier, AtaSmartData *s)
         s->data[i].value = bstr(f[2]);
         s->data[i].threshold = bstr(f[3]);
         s->data[i].health = bstr(f[4]);
-        s->data[i].thresholdNormalized = strtoul(f[5], NULL, 10);
+        s->data[i].valueNormalized = strtoul(f[5], NULL, 10);
         s->data[i].worstNormalized = strtoul(f[6], NULL, 10);
     }
     END;

@@ -40,7 +40,7 @@ namespace TalvoNo
             public string threshold;
             [MarshalAs(UnmanagedType.BStr)]
             public string health;
-            public uint thresholdNormalized;
+            public uint valueNormalized;
             public uint worstNormalized;
         }
 

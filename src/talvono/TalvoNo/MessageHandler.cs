@@ -772,7 +772,7 @@ namespace TalvoNo
                         attribute.value = sdata.value;
                         attribute.threshold = sdata.threshold;
                         attribute.id = sdata.id;
-                        attribute.normalizedValue = (int)sdata.thresholdNormalized;
+                        attribute.normalizedValue = (int)sdata.valueNormalized;
                         attribute.worstValue = (int)sdata.worstNormalized;
 
                         Console.WriteLine("Smart attribute health: " + attribute.health);

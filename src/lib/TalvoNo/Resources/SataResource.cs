@@ -264,7 +264,7 @@ namespace TalvoNo.Resources
                     sda.value = smartData.data[i].value;
                     sda.threshold = smartData.data[i].threshold;
                     sda.health = smartData.data[i].health;
-                    sda.thresholdNormalized = smartData.data[i].thresholdNormalized;
+                    sda.valueNormalized = smartData.data[i].valueNormalized;
                     sda.worstNormalized = smartData.data[i].worstNormalized;
 
                     Console.WriteLine(String.Format("id: {0}", smartData.data[i].id));
