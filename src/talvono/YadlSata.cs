@@ -40,8 +40,9 @@ namespace TalvoNo
             public string threshold;
             [MarshalAs(UnmanagedType.BStr)]
             public string health;
-            public uint valueNormalized;
+            public uint thresholdNormalized;
             public uint worstNormalized;
+            public uint valueNormalized;
         }
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 4)]
