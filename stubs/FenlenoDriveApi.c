@@ -323,7 +323,7 @@ typedef struct
 {
     int32_t id;
     BSTR name, value, threshold, health;
-    uint32_t thresholdNormalized, worstNormalized, valueNormalized;
+    uint32_t valueNormalized, worstNormalized;
 } AtaSmartDataAttributes;
 
 typedef struct
@@ -534,19 +534,18 @@ void GetAtaSmartData(const uint16_t *identifier, AtaSmartData *s)
     BEGIN(identifier);
     NUM(s, lifeRemainingId);
     FLAG(s, smartReturnThresholdExceeded);
-    char *f[8];
+    char *f[7];
     s->count = 0;
     for (int i = 0; i < ROWS(s->data); i++)
     {
-        s->count += row(&d, "smart", i, f, 8);
+        s->count += row(&d, "smart", i, f, 7);
         s->data[i].id = atoi(f[0]);
         s->data[i].name = bstr(f[1]);
         s->data[i].value = bstr(f[2]);
         s->data[i].threshold = bstr(f[3]);
         s->data[i].health = bstr(f[4]);
-        s->data[i].thresholdNormalized = strtoul(f[5], NULL, 10);
+        s->data[i].valueNormalized = strtoul(f[5], NULL, 10);
         s->data[i].worstNormalized = strtoul(f[6], NULL, 10);
-        s->data[i].valueNormalized = strtoul(f[7], NULL, 10);
     }
     END;
 }

@@ -40,9 +40,8 @@ namespace TalvoNo
             public string threshold;
             [MarshalAs(UnmanagedType.BStr)]
             public string health;
-            public uint thresholdNormalized;
-            public uint worstNormalized;
             public uint valueNormalized;
+            public uint worstNormalized;
         }
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 4)]

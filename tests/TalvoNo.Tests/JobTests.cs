@@ -42,7 +42,7 @@ is_ata=1
 disk_number=1
 lifeRemainingId=231
 identify=Word 10-19|Serial number|S0
-smart=231|SSD Life Left|97|10|OK|10|95|96
+smart=231|SSD Life Left|97|10|OK|96|95
 [usb0]
 is_scsi=1
 is_usb=1
